@@ -262,6 +262,11 @@ namespace TalveLia
                 EventLogManaged.EventLogHelper.WriteEntry("Security Exception thrown when setting access control on file: " + fileName +
                     "; details: " + e.ToString(), EventLogManaged.EventLogEntryType.Information, EventLogManaged.EventId.General);                
             }          
+            catch (PlatformNotSupportedException e)
+            {
+                EventLogManaged.EventLogHelper.WriteEntry("Platform does not support access control on file: " + fileName +
+                    "; details: " + e.ToString(), EventLogManaged.EventLogEntryType.Information, EventLogManaged.EventId.General);
+            }
         }
         
 
