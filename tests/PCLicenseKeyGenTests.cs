@@ -6,11 +6,17 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-public class PCLicenseKeyGenTests
+public class PCLicenseKeyGenTests : IDisposable
 {
     private const string c_registryKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Agilent\\PAL";
 
     public PCLicenseKeyGenTests()
+    {
+        Dispose();
+    }
+
+    // Each test starts, and leaves the machine, with no "Hint" or "P1" value.
+    public void Dispose()
     {
         using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Agilent\\PAL"))
         {
