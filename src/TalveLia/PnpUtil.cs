@@ -332,7 +332,7 @@ namespace TalveLia
                 if ((newPosition < commonMemoryStream.Length) && (newPosition >= 0))
                 {
                     this.Position = newPosition;
-                    commonMemoryStream.Seek(offset, origin);
+                    commonMemoryStream.Seek(newPosition, SeekOrigin.Begin);
                 }            
                 return this.Position;
             }
