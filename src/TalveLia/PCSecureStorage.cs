@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using System.Security;
 
 namespace TalveLia
 {
@@ -23,7 +22,7 @@ namespace TalveLia
             }
         }
 
-        private static readonly string c_specialFolderPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Agilent Technologies, Inc");
+        private static readonly string c_specialFolderPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), c_agilentTechnologiesDirectoryName);
 
         internal static string Value
         {
@@ -175,9 +174,6 @@ namespace TalveLia
 
         public virtual bool Init(SecureStreamId streamIdentifier) 
         { 
-            IOException ioex = null;
-            SecurityException securityException = null;
-            UnauthorizedAccessException unauthorizedAccessException = null;
  	        m_streamID = streamIdentifier;   
             if (m_streamID != SecureStreamId.Common)  
             {  
@@ -193,18 +189,15 @@ namespace TalveLia
                 }  
                 catch(IOException ex)  
                 {  
-                    ioex = ex;
-                    throwable = ioex;
+                    throwable = ex;
                 }  
                 catch (System.Security.SecurityException sx)
                 {
-                    securityException = sx;
-                    throwable = securityException;
+                    throwable = sx;
                 }
                 catch (UnauthorizedAccessException e)
                 {
-                    unauthorizedAccessException = e;
-                    throwable = unauthorizedAccessException;
+                    throwable = e;
                 }
                 if (throwable != null)  
                 {  
@@ -221,15 +214,15 @@ namespace TalveLia
                 long currentPosition = m_fStream.Position; 
                 int keyOffset = this.Capacity; 
                 int ivOffset = keyOffset + s_cryptoKey.Length; 
-                int hashIvOffset = ivOffset + s_cryptoIV.Length; 
-                int hashKeyOffset = hashIvOffset + s_hashKey.Length; 
+                int hashKeyOffset = ivOffset + s_cryptoIV.Length; 
+                int hashIvOffset = hashKeyOffset + s_hashKey.Length; 
                 m_fStream.Seek(keyOffset, SeekOrigin.Begin); 
                 m_fStream.Write(s_cryptoKey, 0, s_cryptoKey.Length); 
                 m_fStream.Seek(ivOffset, SeekOrigin.Begin); 
                 m_fStream.Write(s_cryptoIV, 0, s_cryptoIV.Length); 
-                m_fStream.Seek(hashIvOffset, SeekOrigin.Begin); 
-                m_fStream.Write(s_hashKey, 0, s_hashKey.Length); 
                 m_fStream.Seek(hashKeyOffset, SeekOrigin.Begin); 
+                m_fStream.Write(s_hashKey, 0, s_hashKey.Length); 
+                m_fStream.Seek(hashIvOffset, SeekOrigin.Begin); 
                 m_fStream.Write(s_hashIV, 0, s_hashIV.Length); 
                 SetLength(length); 
                 m_fStream.Position = currentPosition;
