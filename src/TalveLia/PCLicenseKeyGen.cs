@@ -156,12 +156,12 @@ namespace TalveLia
             // comes from the Index 0 disk.
             if (UseOldAlgorithm())
             {
-                string.Format("PALSS: UseOldAlgorithm TRUE, using previous");
+                DebugString("PALSS: UseOldAlgorithm TRUE, using previous");
                 return GetDiskModelNumberNew("Win32_DiskDrive", "Model");
             }
 
             string snToReadNum = m_DiskSerialNumber;
-            string.Format("PALSS: SN [{0}] m_DiskSerialNumber, ", snToReadNum);
+            DebugString(string.Format("PALSS: SN [{0}] m_DiskSerialNumber, ", snToReadNum));
 
             string deviceNum = GetSerialNumberProperty("Win32_PhysicalMedia", "SerialNumber",
                              snToReadNum, "Tag");
@@ -170,21 +170,21 @@ namespace TalveLia
             // instead.
             if (string.IsNullOrEmpty(deviceNum) == true)
             {
-                string.Format("PALSS: SN [{0}] Tag NULL, calling older way, ", snToReadNum);
+                DebugString(string.Format("PALSS: SN [{0}] Tag NULL, calling older way, ", snToReadNum));
                 return GetDiskModelNumberNew("Win32_DiskDrive", "Model");
             }
             // The DeviceID is kept so GetKeyID reads the signature from the same disk.
             m_DiskDeviceId = deviceNum;
-            string.Format("PALSS: Saving DeviceID m_DiskDeviceId [{0}] for later", m_DiskDeviceId);
+            DebugString(string.Format("PALSS: Saving DeviceID m_DiskDeviceId [{0}] for later", m_DiskDeviceId));
 
-            string.Format("PALSS: SN [{0}] Tag [{1}], ", snToReadNum, deviceNum);
+            DebugString(string.Format("PALSS: SN [{0}] Tag [{1}], ", snToReadNum, deviceNum));
 
             string toRet = GetDiskModelNumberNew("Win32_DiskDrive", "Model", deviceNum);
             // If the matched DeviceID gives no usable model ("---" is not empty), this fallback
             // does not run. It only runs on an empty result.
             if (string.IsNullOrEmpty(toRet) == true)
             {
-                string.Format("PALSS: SN [{0}] Model NULL, calling older way, ", snToReadNum);
+                DebugString(string.Format("PALSS: SN [{0}] Model NULL, calling older way, ", snToReadNum));
                 toRet = GetDiskModelNumberNew("Win32_DiskDrive", "Model");
             }
             return toRet;
@@ -195,7 +195,7 @@ namespace TalveLia
         static public string GetDiskModelNumberNew(string wmiClass, string wmiProperty, string deviceID)
         {
             string result = "";
-            string.Format("PALSS: GetDiskModelNumberNew [{0}]", wmiProperty);
+            DebugString(string.Format("PALSS: GetDiskModelNumberNew [{0}]", wmiProperty));
 
             bool TimedOut = false;
             // There are up to 500 attempts 200 ms apart, about 100 seconds, before "---" is
@@ -208,7 +208,7 @@ namespace TalveLia
                         ManagementClass(wmiClass);
                     ManagementObjectCollection moc = mc.GetInstances();
 
-                    string.Format("PALSS: moc.count [{0}]", moc.Count);
+                    DebugString(string.Format("PALSS: moc.count [{0}]", moc.Count));
 
                     foreach (ManagementObject mo in moc)
                     {
@@ -278,7 +278,7 @@ namespace TalveLia
         static public string GetDiskModelNumberNew(string wmiClass, string wmiProperty)
         {
             string result = "";
-            string.Format("PALSS: GetDiskModelNumberNew [{0}]", wmiProperty);
+            DebugString(string.Format("PALSS: GetDiskModelNumberNew [{0}]", wmiProperty));
 
             bool TimedOut = false;
             // Same retry scheme as the overload that takes a DeviceID, but this one selects the
@@ -291,7 +291,7 @@ namespace TalveLia
                         ManagementClass(wmiClass);
                     ManagementObjectCollection moc = mc.GetInstances();
 
-                    string.Format("PALSS: moc.count [{0}]", moc.Count);
+                    DebugString(string.Format("PALSS: moc.count [{0}]", moc.Count));
 
                     foreach (ManagementObject mo in moc)
                     {
@@ -363,7 +363,7 @@ namespace TalveLia
             // m_DiskSerialNumber, so later lookups search for the reconciled form.
             value = SerialNumberByteSwapIssue(value);
 
-            string.Format("PALSS: SN [{0}] saved for later", value);
+            DebugString(string.Format("PALSS: SN [{0}] saved for later", value));
             m_DiskSerialNumber = value;
             return value;
         }
@@ -691,7 +691,7 @@ namespace TalveLia
             if (string.IsNullOrEmpty(prefSN) == true)
             {
                 // not set before , so set it.
-                string.Format("PALSS: No preferred found, becomes preferred [{0}]", serialNumber);
+                DebugString(string.Format("PALSS: No preferred found, becomes preferred [{0}]", serialNumber));
                 PreferredSN_Set(serialNumber);
             }
             else
@@ -699,7 +699,7 @@ namespace TalveLia
                 if (serialNumber == prefSN)
                 {
                     // do nothing, same as preffered
-                    string.Format("PALSS: Same, do nothing[{0}]", serialNumber);
+                    DebugString(string.Format("PALSS: Same, do nothing[{0}]", serialNumber));
                 }
                 else
                 {
@@ -707,7 +707,7 @@ namespace TalveLia
                     // returned to keep the exact string that was fingerprinted earlier.
                     if (serialNumber.Trim() == prefSN.Trim())
                     {
-                        string.Format("PALSS: serialNumber == PreferredSN [{0}]", serialNumber);
+                        DebugString(string.Format("PALSS: serialNumber == PreferredSN [{0}]", serialNumber));
                         // no need to do anything, blank space is there
                         serialNumber = prefSN;
                     }
@@ -717,8 +717,8 @@ namespace TalveLia
                         // preffered.
                         if (CompareSN(prefSN, serialNumber) == true)
                         {
-                            string.Format("PALSS: Same if byte swapped, return the preferred. Pref. [{0}] [{1}]", prefSN,
-                                    serialNumber);
+                            DebugString(string.Format("PALSS: Same if byte swapped, return the preferred. Pref. [{0}] [{1}]", prefSN,
+                                    serialNumber));
                             EventLogHelper.WriteEntry(String.Format("Preferred SN [{0}] byte swapped version of [{1}] ", prefSN, serialNumber));
                             serialNumber = prefSN;
                         }
@@ -728,11 +728,11 @@ namespace TalveLia
                             // prefered is in system, if not we make new SN as preffered.
                             List<string> SNs = GetAllValidPossibleDiskSerialNumber();
                             int ii = 0;
-                            string.Format("PALSS: All Possible SNs [{0}]", SNs.Count);
+                            DebugString(string.Format("PALSS: All Possible SNs [{0}]", SNs.Count));
                             foreach (string sn in SNs)
                             {
                                 ii = ii + 1;
-                                string.Format("PALSS: SN [{0}]:[{1}]", ii, sn);
+                                DebugString(string.Format("PALSS: SN [{0}]:[{1}]", ii, sn));
                             }
                             // The stored serial is kept while any disk on the machine still
                             // reports it, directly or in a swapped form. Only when no disk matches
@@ -741,13 +741,13 @@ namespace TalveLia
                             {
                                 EventLogHelper.WriteEntry(
                                     String.Format("Preferred SN [{0}] Found from other disks on system. ", prefSN));
-                                string.Format("PALSS: Preferred SN [{0}] Found from other disks on system.", prefSN);
+                                DebugString(string.Format("PALSS: Preferred SN [{0}] Found from other disks on system.", prefSN));
                                 serialNumber = prefSN;
                             }
                             else
                             {
                                 EventLogHelper.WriteEntry(String.Format("Preferred SN [{0}] is DIFFERENT [{1}] ,Updating Preferred.", prefSN, serialNumber));
-                                string.Format("PALSS: Preferred SN [{0}] is DIFFERENT [{1}] ,Updating Preferred.", prefSN, serialNumber);
+                                DebugString(string.Format("PALSS: Preferred SN [{0}] is DIFFERENT [{1}] ,Updating Preferred.", prefSN, serialNumber));
 
                                 // set and use the new SN
                                 PreferredSN_Set(serialNumber);
@@ -756,7 +756,7 @@ namespace TalveLia
                     }
                 }
             }
-            string.Format("PALSS: Returning [{0}]", serialNumber);
+            DebugString(string.Format("PALSS: Returning [{0}]", serialNumber));
             return serialNumber;
         }
 
@@ -801,7 +801,7 @@ namespace TalveLia
                     }
                 }
             }
-            string.Format("PALSS: GetSerialNumProp [{0}] for SN[{1}] is [{2}]", findProperty, SerialNumber, result);
+            DebugString(string.Format("PALSS: GetSerialNumProp [{0}] for SN[{1}] is [{2}]", findProperty, SerialNumber, result));
             return result;
         }
 
@@ -816,8 +816,7 @@ namespace TalveLia
         static public string GetDiskSerialNumberNew(string wmiClass, string wmiProperty)
         {
             string result = "";
-            object[] objs = new object[0];
-            string.Format("PALSS: GetDiskSerialNumberNew", objs);
+            DebugString("PALSS: GetDiskSerialNumberNew");
 
             bool TimedOut = false;
 
@@ -830,7 +829,7 @@ namespace TalveLia
                 {
                     ManagementClass mc = new ManagementClass(wmiClass);
                     ManagementObjectCollection moc = mc.GetInstances();
-                    string.Format("PALSS: moc.count [{0}]", moc.Count);
+                    DebugString(string.Format("PALSS: moc.count [{0}]", moc.Count));
                     foreach (ManagementObject mo in moc)
                     {
                         if (string.IsNullOrEmpty(result))
@@ -843,7 +842,7 @@ namespace TalveLia
                                 if (Right(mo["Tag"].ToString(), 1) == "0")
                                 {
                                     result = mo[wmiProperty].ToString().Trim();
-                                    string.Format("PALSS: result [{0}]", result);
+                                    DebugString(string.Format("PALSS: result [{0}]", result));
 
                                     break;
                                 }
@@ -911,7 +910,7 @@ namespace TalveLia
         static public string GetDiskSignature(string wmiClass, string wmiProperty, string deviceID)
         {
             string result = "";
-            string.Format("PALSS: GetDiskSignature [{0}] deviceID[{1}]", wmiProperty, deviceID);
+            DebugString(string.Format("PALSS: GetDiskSignature [{0}] deviceID[{1}]", wmiProperty, deviceID));
             // There are up to 5 attempts 5 seconds apart. The last exception is rethrown rather
             // than turned into a default value.
             for (int ii = 0; ii < 5; ii++)
@@ -921,7 +920,7 @@ namespace TalveLia
                     ManagementClass mc = new ManagementClass(wmiClass);
                     ManagementObjectCollection moc = mc.GetInstances();
 
-                    string.Format("PALSS: moc.count [{0}]", moc.Count);
+                    DebugString(string.Format("PALSS: moc.count [{0}]", moc.Count));
                     foreach (ManagementObject mo in moc)
                     {
                         if (string.IsNullOrEmpty(result))
@@ -972,7 +971,7 @@ namespace TalveLia
         static public string GetDiskSignature(string wmiClass, string wmiProperty)
         {
             string result = "";
-            string.Format("PALSS: GetDiskSignature [{0}]", wmiProperty);
+            DebugString(string.Format("PALSS: GetDiskSignature [{0}]", wmiProperty));
             for (int ii = 0; ii < 5; ii++)
             {
                 try
@@ -980,7 +979,7 @@ namespace TalveLia
                     ManagementClass mc = new ManagementClass(wmiClass);
                     ManagementObjectCollection moc = mc.GetInstances();
 
-                    string.Format("PALSS: moc.count [{0}]", moc.Count);
+                    DebugString(string.Format("PALSS: moc.count [{0}]", moc.Count));
                     foreach (ManagementObject mo in moc)
                     {
                         if (string.IsNullOrEmpty(result))
@@ -1030,8 +1029,7 @@ namespace TalveLia
             string strSignature;
             if (UseOldAlgorithm() == true)
             {
-                object[] objs = new object[0];
-                string.Format("PALSS: UseOldAlgorithm , using previous", objs);
+                DebugString("PALSS: UseOldAlgorithm , using previous");
                 strSignature = GetDiskSignature("Win32_DiskDrive", "Signature");
             }
             else
@@ -1040,18 +1038,17 @@ namespace TalveLia
                 // remembered serial. Without it, the Index 0 disk is used.
                 if (string.IsNullOrEmpty(m_DiskDeviceId) == false)
                 {
-                    string.Format("PALSS: GetDiskSignature m_DiskDeviceId  [{0}]", m_DiskDeviceId);
+                    DebugString(string.Format("PALSS: GetDiskSignature m_DiskDeviceId  [{0}]", m_DiskDeviceId));
                     strSignature = GetDiskSignature("Win32_DiskDrive", "Signature", m_DiskDeviceId);
                 }
                 else
                 {
                     // No DeviceID, no 22.x version
-                    object[] objs = new object[0];
-                    string.Format("PALSS: m_DiskDeviceId NULL , using previous", objs);
+                    DebugString("PALSS: m_DiskDeviceId NULL , using previous");
                     strSignature = GetDiskSignature("Win32_DiskDrive", "Signature");
                 }
 
-                string.Format("PALSS: BIOS_SN [{0}] BB_SN [{1}] Sig [{2}]", strBiosSerialNumber, strMotherboardSN, strSignature);
+                DebugString(string.Format("PALSS: BIOS_SN [{0}] BB_SN [{1}] Sig [{2}]", strBiosSerialNumber, strMotherboardSN, strSignature));
             }
             // The key has the form "BIOS-BaseBoard-Signature". An empty part still leaves its
             // hyphen in place.
