@@ -52,7 +52,7 @@ namespace TalveLia
 
                     // Drives without a Model are left out of the list. If no drive has one, the
                     // result is null rather than an empty string.
-                    str = str + "PHYSICALDRIVE" + idx.ToString() + ": " + model.Trim() + "\n";
+                    str = str + "PHYSICALDRIVE" + idx + ": " + model.Trim() + "\n";
                 }
             }
             return str;
@@ -74,7 +74,7 @@ namespace TalveLia
                 string tag = obj["Tag"].ToString();
 
                 // Each line has the form "Tag: serial". Instances without a serial show "---".
-                str = str + tag.ToString() + ": " + serial.Trim() + "\n";
+                str = str + tag + ": " + serial.Trim() + "\n";
             }
             return str;
         }
@@ -518,7 +518,7 @@ namespace TalveLia
             }
             catch (Exception ea)
             {
-                EventLogHelper.WriteEntry(string.Format("PreferredSN_Set: FAILED [{0}]", ea.Message.ToString()));
+                EventLogHelper.WriteEntry(string.Format("PreferredSN_Set: FAILED [{0}]", ea.Message));
             }
         }
 
@@ -545,7 +545,7 @@ namespace TalveLia
             }
             catch (Exception ea)
             {
-                EventLogHelper.WriteEntry("PreferredSN_Remove: FAILED" + ea.Message.ToString());
+                EventLogHelper.WriteEntry("PreferredSN_Remove: FAILED" + ea.Message);
             }
         }
 
@@ -583,8 +583,7 @@ namespace TalveLia
                 // swaps the even string as it is.
                 if ((hasSpaces != 1) && (iCase == 2))   // iCase 1 just swaps, since even, we dont do anyhting.
                 {
-                    string ll = " ";
-                    sn = ll + sn + ll;
+                    sn = " " + sn + " ";
                 }
             }
 
@@ -600,10 +599,9 @@ namespace TalveLia
                     // gives "BADC". "ABC" case 1 becomes " ABC" and then "A CB". "ABC" case 2
                     // becomes "ABC " and then "BA C". "ABCD" case 2 becomes " ABCD " and then,
                     // after trimming, "A CB D".
-                    sbyte t1 = (sbyte)strSerial[i + 1];
-                    char t2 = (char)t1;
+                    char swapped = (char)(sbyte)strSerial[i + 1];
                     strSerial[i + 1] = sn[i];
-                    strSerial[i] = t2;
+                    strSerial[i] = swapped;
 
                     i = i + 2;
                 }
@@ -785,9 +783,6 @@ namespace TalveLia
                     string str = mo[wmiQueryProperty].ToString();
                     if (string.IsNullOrEmpty(str) == false)
                     {
-                        string swappedA = SerialNumberToSwapped(str, 1).Trim();
-                        string swappedB = SerialNumberToSwapped(str, 2).Trim();
-
                         str = str.Trim();
                         string swapped1 = SerialNumberToSwapped(str, 1).Trim();
                         string swapped2 = SerialNumberToSwapped(str, 2).Trim();
@@ -1297,7 +1292,7 @@ namespace TalveLia
             {
                 TOKEN_ELEVATION elevation = GetProcessTokenInformation<TOKEN_ELEVATION>(TOKEN_INFORMATION_CLASS.TokenElevation);
                 // Any nonzero value means the token is elevated.
-                return elevation.TokenIsElevated != 0 ? true : false;
+                return elevation.TokenIsElevated != 0;
             }
 
 
@@ -1319,7 +1314,7 @@ namespace TalveLia
                     else
                     {
                         // 0 means UAC is turned off. Any other number counts as on.
-                        result = EnableLUA.Value != 0 ? true : false;
+                        result = EnableLUA.Value != 0;
 
                     }
                 }
