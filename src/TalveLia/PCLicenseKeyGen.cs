@@ -377,7 +377,6 @@ namespace TalveLia
             return strParam;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         private static bool IsWow64()
         {
             string wow6432NodeKeyName = @"SOFTWARE\Wow6432Node";
@@ -422,7 +421,6 @@ namespace TalveLia
             return strSerial.ToString();
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         private static bool UseOldAlgorithm()
         {
             try
@@ -618,7 +616,6 @@ namespace TalveLia
         /// <param name="sn1"></param>
         /// <param name="sn2"></param>
         /// <returns></returns>
-        [return: MarshalAs(UnmanagedType.U1)]
         static private bool CompareSN(string sn1, string sn2)
         {
             // Both swap variants of sn2 are compared against sn1. sn1 itself is never swapped, so
@@ -1145,7 +1142,6 @@ namespace TalveLia
 
         static private bool BlockedByUac
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 // The UAC check runs once per process and the result is cached in blockedByUac.
@@ -1287,7 +1283,6 @@ namespace TalveLia
             }
 
 
-            [return: MarshalAs(UnmanagedType.U1)]
             public static bool IsElevated()
             {
                 TOKEN_ELEVATION elevation = GetProcessTokenInformation<TOKEN_ELEVATION>(TOKEN_INFORMATION_CLASS.TokenElevation);
@@ -1354,7 +1349,6 @@ namespace TalveLia
                 static public extern bool OpenProcessToken(IntPtr ProcessHandle, UInt32 DesiredAccess, out IntPtr TokenHandle);
             }
 
-            [return: MarshalAs(UnmanagedType.U1)]
             public static bool SupportsUacReally()
             {
                 // Just for completeness - vista, windows 2008 server, s7 support it
