@@ -405,18 +405,12 @@ namespace TalveLia
         {
             StringBuilder strSerial = new StringBuilder(serialNumber);    // use this
 
-            int jj = 0;
-            if (jj < strSerial.Length)
+            for (int jj = 0; jj < strSerial.Length; jj++)
             {
-                do
-                {
-                    // XOR with 0x0F is its own inverse, so one function both encodes before
-                    // writing and decodes after reading. Example: 'A' (0x41) becomes 'N' (0x4E),
-                    // and 'N' becomes 'A' again.
-                    strSerial[jj] = (char)(sbyte)(strSerial[jj] ^ 0x0F);
-                    jj = jj + 1;
-                }
-                while (jj < strSerial.Length);
+                // XOR with 0x0F is its own inverse, so one function both encodes before
+                // writing and decodes after reading. Example: 'A' (0x41) becomes 'N' (0x4E),
+                // and 'N' becomes 'A' again.
+                strSerial[jj] = (char)(sbyte)(strSerial[jj] ^ 0x0F);
             }
             return strSerial.ToString();
         }
@@ -587,23 +581,16 @@ namespace TalveLia
 
             System.Text.StringBuilder strSerial = new System.Text.StringBuilder(sn);    // use this
 
-            int i = 0;
-            if (i < sn.Length)
+            for (int i = 0; i < sn.Length; i += 2)
             {
-                do
-                {
-                    // Each pass swaps one pair of characters, so the loop needs an even length.
-                    // The padding above gives that for cases 1 and 2. Examples: "ABCD" case 1
-                    // gives "BADC". "ABC" case 1 becomes " ABC" and then "A CB". "ABC" case 2
-                    // becomes "ABC " and then "BA C". "ABCD" case 2 becomes " ABCD " and then,
-                    // after trimming, "A CB D".
-                    char swapped = (char)(sbyte)strSerial[i + 1];
-                    strSerial[i + 1] = sn[i];
-                    strSerial[i] = swapped;
-
-                    i = i + 2;
-                }
-                while (i < sn.Length);
+                // Each pass swaps one pair of characters, so the loop needs an even length.
+                // The padding above gives that for cases 1 and 2. Examples: "ABCD" case 1
+                // gives "BADC". "ABC" case 1 becomes " ABC" and then "A CB". "ABC" case 2
+                // becomes "ABC " and then "BA C". "ABCD" case 2 becomes " ABCD " and then,
+                // after trimming, "A CB D".
+                char swapped = (char)(sbyte)strSerial[i + 1];
+                strSerial[i + 1] = sn[i];
+                strSerial[i] = swapped;
             }
 
             string finalSN = strSerial.ToString();
